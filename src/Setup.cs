@@ -79,7 +79,7 @@ class Setup {
     }
 
     static byte[] ExtractAppendedZip() {
-        var exe = Process.GetCurrentProcess().MainModule.FileName;
+        var exe = typeof(Setup).Assembly.Location;
         using (var fs = File.OpenRead(exe)) {
             long fileLen = fs.Length;
             byte[] markerBytes = Encoding.ASCII.GetBytes(Marker);
