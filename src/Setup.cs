@@ -41,9 +41,12 @@ class Setup {
 
             var zipBytes = ExtractAppendedZip();
             if (Directory.Exists(install)) {
-                // A failed delete is ignored, so a locked old install can remain and the
-                // extraction below then throws on files that already exist.
-                try { Directory.Delete(install, true); } catch { }
+                // The old install is moved aside before it is deleted: a locked file makes the move
+                // fail whole, so setup stops with the old install intact, not half deleted, and a
+                // file the delete leaves behind is no longer in the way of the extraction below.
+                var old = install + "-old-" + Guid.NewGuid().ToString("N");
+                Directory.Move(install, old);
+                try { Directory.Delete(old, true); } catch { }
             }
             Directory.CreateDirectory(install);
 

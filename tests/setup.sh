@@ -64,6 +64,12 @@ touch "$app/stray.txt"
 run "$exe" /S
 check "quiet reinstall" '[ $rc = 0 ] && [ -z "$out$err" ] && [ ! -e "$app/stray.txt" ] && [ -f "$app/start.bat" ]'
 
+# Reinstall over an old install with a file that can't be deleted: the new install is still whole.
+chattr +i "$app/src/server.js"
+run "$exe" /S
+check "reinstall over a locked file" '[ $rc = 0 ] && [ -f "$app/start.bat" ] && [ -f "$app/uninstall.cmd" ]'
+chattr -R -i "$home/.local"
+
 # Uninstall removes everything; a second, quiet one still succeeds.
 run "$exe" /UNINSTALL
 check "uninstall" '[ $rc = 0 ] && [ "$out" = "Uninstalled NCD Workbench" ] && [ ! -e "$app" ] && [ ! -e "$lnk" ] && [ ! -e "$reg" ]'
